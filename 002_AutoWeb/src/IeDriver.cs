@@ -12,7 +12,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using SHDocVw;
-using NativeWin32;
 
 /// <summary>
 /// Summary description for IeDriver
