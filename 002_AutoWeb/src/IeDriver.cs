@@ -25,9 +25,10 @@ namespace AutoWeb
         private const string IED_LOG_MESSAGE = "IedMessage";
 
         /// <summary>
-        /// Fixed heartbeat path; WriteActivityFile decides when it is written.
+        /// Fixed heartbeat path, the agent's activity file that the watching program reads;
+        /// WriteActivityFile decides when it is written.
         /// </summary>
-        private const string IED_ACTIVITY_FILE = @"c:\norrimex\ecs\WebEcsActivity.ccs";
+        private const string IED_ACTIVITY_FILE = AutoWebBase.WEB_ECS_ACTIVITY_FILE;
         private const string IED_ACTIVITY_MESSAGE = "ActMessage";
 
         private InternetExplorer ieMain;

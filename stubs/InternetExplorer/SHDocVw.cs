@@ -218,10 +218,10 @@ namespace SHDocVw
                     }
                     catch (Exception)
                     {
-                        if (bStopped)
-                        {
-                            return;
-                        }
+                    }
+                    if (bStopped)
+                    {
+                        return;
                     }
 
                     IDocument page;

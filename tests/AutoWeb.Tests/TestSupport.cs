@@ -72,7 +72,7 @@ namespace AutoWeb.Tests
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             foreach (Process server in alServers)
             {
