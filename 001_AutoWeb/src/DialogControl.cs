@@ -11,11 +11,6 @@ namespace AutoWeb
     /// </summary>
     public class DialogControl
     {
-        private const string CHOOSE_FILE_DIALOG = "Choose File to Upload";
-        private const string FILE_DOWNLOAD_DIALOG = "File Download";
-        private const string SAVE_AS_DIALOG = "Save As";
-        private const string DOWNLOAD_COMPLETE_DIALOG = "Download complete";
-
         public string CurrentUploadFile;
 
         public bool FileDownloadDialogSeen;
@@ -50,7 +45,7 @@ namespace AutoWeb
             Action<IntPtr, string> pressButton = (hDialog, sButtonText) =>
                 NativeWin32.SendMessage(NativeWin32.FindWindowEx(hDialog, IntPtr.Zero, "Button", sButtonText), NativeWin32.BM_CLICK, IntPtr.Zero, null);
 
-            IntPtr hWnd = NativeWin32.FindWindow(null, CHOOSE_FILE_DIALOG);
+            IntPtr hWnd = NativeWin32.FindWindow(null, "Choose File to Upload");
             if (hWnd != IntPtr.Zero)
             {
                 autoWebBase.WriteCaptureFile("Choose File to Upload dialog seen, setting file '" + CurrentUploadFile + "'", 0);
@@ -62,7 +57,7 @@ namespace AutoWeb
                 pressButton(hWnd, "&Open");
             }
 
-            hWnd = NativeWin32.FindWindow(null, FILE_DOWNLOAD_DIALOG);
+            hWnd = NativeWin32.FindWindow(null, "File Download");
             if (hWnd != IntPtr.Zero)
             {
                 autoWebBase.WriteCaptureFile("File Download dialog seen, pressing Save", 0);
@@ -70,7 +65,7 @@ namespace AutoWeb
                 FileDownloadDialogSeen = true;
             }
 
-            hWnd = NativeWin32.FindWindow(null, SAVE_AS_DIALOG);
+            hWnd = NativeWin32.FindWindow(null, "Save As");
             if (hWnd != IntPtr.Zero)
             {
                 autoWebBase.WriteCaptureFile("Save As dialog seen, pressing Save", 0);
@@ -78,7 +73,7 @@ namespace AutoWeb
                 SaveFileAsDialogSeen = true;
             }
 
-            hWnd = NativeWin32.FindWindow(null, DOWNLOAD_COMPLETE_DIALOG);
+            hWnd = NativeWin32.FindWindow(null, "Download complete");
             if (hWnd != IntPtr.Zero)
             {
                 autoWebBase.WriteCaptureFile("Download complete dialog seen, pressing Close", 0);
