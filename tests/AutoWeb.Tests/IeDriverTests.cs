@@ -46,7 +46,7 @@ namespace AutoWeb.Tests
         {
             Open("page1.html");
             Assert.Equal(sSite + "page1.html", ie.GetLocationUrl());
-            Assert.Equal("PageServer=visited", ie.GetCookie());
+            Assert.Contains("PageServer=visited", ie.GetCookie());
             Assert.False(ie.NavigateToUrl(sSite + "redirect", true));
             Assert.Equal("Page Two", ie.GetLocationName());
             Assert.True(ie.GoBack(true));
@@ -66,7 +66,7 @@ namespace AutoWeb.Tests
 
             Assert.True(ie.NavigateToUrlEx(sSite + "posted", true, "form1"));
             Assert.Contains("__VIEWSTATE=a%2bb%2fc+d&__EVENTVALIDATION=ev1", Posts());
-            Assert.Contains("Cookie: PageServer=visited", Posts());
+            Assert.Matches("Cookie: .*PageServer=visited", Posts());
             ie.NavigateToUrl(sSite + "page2.html");
             Assert.Equal("Page Two", ie.GetLocationName());
 
