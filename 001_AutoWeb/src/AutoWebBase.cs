@@ -1207,7 +1207,11 @@ public class AutoWebBase
         {
             if (File.Exists(WEB_ECS_ABORT_FILE))
             {
-                WriteCaptureFile("Aborting Web ECS Agent!", 2);
+                // A retry finds the capture log already closed by the first attempt.
+                if (XmlCaptureWriter.WriteState != WriteState.Closed)
+                {
+                    WriteCaptureFile("Aborting Web ECS Agent!", 2);
+                }
                 WriteErrorFile("Web ECS aborted while " + sLastActivityMessage + "!", USER_ABORT_ERROR);
                 WriteDoneFile();
 
@@ -1217,8 +1221,15 @@ public class AutoWebBase
         }
         catch (Exception exception)
         {
+            // Once the abort has closed the capture log, the failure goes to the error file alone
+            // and the caller's next check retries, so a step that keeps failing does not recurse.
+            if (XmlCaptureWriter.WriteState == WriteState.Closed)
+            {
+                WriteErrorFile("Exception Error: CheckForUserAbort() failed! " + exception.Message, EXCEPTION_ERROR);
+                return;
+            }
             WriteExceptionError("CheckForUserAbort() failed", exception);
-            // After any failure the check is simply retried by calling itself again.
+            // After any other failure the check is simply retried by calling itself again.
             CheckForUserAbort(ieDriver);
         }
     }

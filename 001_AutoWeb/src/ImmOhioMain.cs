@@ -294,7 +294,8 @@ namespace AutoWeb
 
                     // Waits up to 59 checks about one second apart, after an initial 2 seconds, so
                     // roughly 61 seconds per file. Success is checked before either failure
-                    // message. A timeout falls through to the next file without logging a failure.
+                    // message. A failure message or a timeout goes to the error file, and the loop
+                    // goes on with the next file.
                     for (int i = 1; i < 60; i++)
                     {
                         if (ieDriver.CheckPageForMessage(webScript.sUploadSuccessMessage))
@@ -311,15 +312,21 @@ namespace AutoWeb
                         else if (ieDriver.CheckPageForMessage(webScript.sUploadFailureFileMessage))
                         {
                             WriteCaptureFile("Saw Message: " + webScript.sUploadFailureFileMessage,0);
+                            WriteErrorFile("HL7 file '" + dialogControl.CurrentUploadFile + "' was not uploaded: " + webScript.sUploadFailureFileMessage, TRANSFER_ERROR);
                             break;
                         }
                         else if (ieDriver.CheckPageForMessage(webScript.sUploadFailureEmailMessage))
                         {
                             WriteCaptureFile("Saw Message: " + webScript.sUploadFailureEmailMessage,0);
+                            WriteErrorFile("HL7 file '" + dialogControl.CurrentUploadFile + "' was not uploaded: " + webScript.sUploadFailureEmailMessage, TRANSFER_ERROR);
                             break;
                         }
 
                         WriteCaptureFile("Checking for message '" + webScript.sUploadSuccessMessage +"', Wait: " + i,0);
+                        if (i == 59)
+                        {
+                            WriteErrorFile("HL7 file '" + dialogControl.CurrentUploadFile + "' was not confirmed as uploaded", TRANSFER_ERROR);
+                        }
                         Thread.Sleep(1000);
                     }
 

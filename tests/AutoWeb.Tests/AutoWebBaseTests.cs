@@ -231,17 +231,22 @@ namespace AutoWeb.Tests
             ie.Quit();
         }
 
-        [Fact]
-        public void UserAbortEndsTheProcess()
+        /// <summary>
+        /// The abort ends the process, so it runs in a child: Mono's C# shell on AutoWeb.exe. The
+        /// child runs sBeforeAbort, writes the abort file, runs sAfterAbort, then 10 seconds later
+        /// leaves a mark if it is still running.
+        /// </summary>
+        private void RunAbortingChild(string sBeforeAbort, string sAfterAbort)
         {
-            // The abort ends the process, so it runs in a child: Mono's C# shell on AutoWeb.exe.
             string sChild = Directory.CreateDirectory("child").FullName;
             File.WriteAllText(Path.Combine(sChild, "abort.cs"), "using AutoWeb;\n"
                 + "AutoWebBase agent = new AutoWebBase();\n"
                 + "agent.WriteCaptureFile(\"Started\", 1);\n"
                 + "DialogControl dialogControl = new DialogControl(agent, new IeDriver());\n"
                 + "agent.WriteActivityFile(\"Uploading files\");\n"
+                + sBeforeAbort
                 + "System.IO.File.WriteAllText(AutoWebBase.WEB_ECS_ABORT_FILE, \"\");\n"
+                + sAfterAbort
                 + "System.Threading.Thread.Sleep(10000);\n"
                 + "System.IO.File.WriteAllText(\"still running\", \"\");\n");
             Process child = Process.Start(new ProcessStartInfo("csharp",
@@ -255,6 +260,22 @@ namespace AutoWeb.Tests
             Assert.Contains("<ErrorType>10</ErrorType>", sErrors);
             Assert.Contains("<ErrorMessage>Web ECS aborted while Uploading files!</ErrorMessage>", sErrors);
             Assert.Equal("Done", ReadFile(Path.Combine(sChild, AutoWebBase.WEB_ECS_DONE_FILE)));
+        }
+
+        [Fact]
+        public void UserAbortEndsTheProcess()
+        {
+            RunAbortingChild("", "");
+        }
+
+        [Fact]
+        public void UserAbortIsRetriedWhileTheErrorFileIsBusy()
+        {
+            // The error file is held open for 3 seconds, as a reader of it would, when the abort
+            // has already closed the capture log.
+            RunAbortingChild("System.IO.FileStream errorFile = new System.IO.FileStream(AutoWebBase.WEB_ECS_ERROR_FILE, "
+                    + "System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None);\n",
+                "System.Threading.Thread.Sleep(3000);\nerrorFile.Close();\n");
         }
 
         [Fact]

@@ -73,6 +73,10 @@ namespace AutoWeb.Tests
             RunAgent("<WebEcsInfo><Login>user1</Login><Password>secret</Password></WebEcsInfo>", "first.hl7");
 
             Assert.Contains("Saw Message: You must supply an email address.", ReadFile(AutoWebBase.WEB_ECS_CAPTURE_LOG));
+            Assert.Contains("Did NOT Finish Successfully", ReadFile(AutoWebBase.WEB_ECS_CAPTURE_LOG));
+            string sErrors = ReadFile(AutoWebBase.WEB_ECS_ERROR_FILE);
+            Assert.Contains("<ErrorType>7</ErrorType>", sErrors);
+            Assert.Contains("first.hl7' was not uploaded: You must supply an email address.", sErrors);
             Assert.True(File.Exists(Path.Combine(UPLOAD_FOLDER, "first.hl7")));
             Assert.Empty(Directory.GetFiles(sReceivedFolder));
         }
