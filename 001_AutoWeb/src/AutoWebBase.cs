@@ -487,9 +487,8 @@ public class AutoWebBase
                                                     sRecognizedFileTypeKey);
 
                     registryKeyForClasses.SetValue("", "WordPad.Document.1");
-                    
-                    registryKeyForClasses.Close();
                 }
+                registryKeyForClasses.Close();
 
                 string sClassesFileTypeKey
                     = @"Software\Classes\" + sDownloadType;
@@ -508,9 +507,8 @@ public class AutoWebBase
                                                         sClassesFileTypeKey);
 
                     registryKeyForExtension.SetValue("", "WordPad.Document.1");
-                    
-                    registryKeyForExtension.Close();
                 }
+                registryKeyForExtension.Close();
             }
         }
         catch (Exception exception)
@@ -726,7 +724,7 @@ public class AutoWebBase
                     // The subkey "0" is created through the new Protocols key and then reopened
                     // writable by its full path before the values are set.
                     registryKeyForProtocols = registryKeyForNdiswan.CreateSubKey("Protocols");
-                    registryKeyForProtocols.CreateSubKey("0");
+                    registryKeyForProtocols.CreateSubKey("0").Close();
 
                     registryKeyForZero
                         = Registry.LocalMachine.OpenSubKey(
@@ -1062,10 +1060,10 @@ public class AutoWebBase
                     
                     bmonthReset = false;
                 }
-                else if (sDay.Equals("31"))
+                else if (Convert.ToInt32(sDay) >= DateTime.DaysInMonth(Convert.ToInt32(sYear), Convert.ToInt32(sMonth)))
                 {
                     iDownloadFrom += 1000000;
-                    iDownloadFrom -= 300000;
+                    iDownloadFrom -= (Convert.ToInt32(sDay) - 1) * 10000;
                 }
                 else 
                 {

@@ -33,8 +33,8 @@ namespace AutoWeb
         private const string UPLOAD_DIRECTORY = "UploadDirectory";
       
         /// <summary>
-        /// LoginButton, UsernameBlankMessage and PasswordBlankMessage have no branch in
-        /// ProcessXmlElement, so script elements with these names change nothing.
+        /// UsernameBlankMessage and PasswordBlankMessage have no branch in ProcessXmlElement, so
+        /// script elements with these names change nothing.
         /// </summary>
         private const string LOGIN_FORM = "LoginForm";
         private const string USER_ID_EDIT_BOX = "UserIdEditBox";
@@ -103,8 +103,8 @@ namespace AutoWeb
 
         /// <summary>
         /// Replaces defaults with values from the script file. The first Read skips the leading
-        /// node, and each start element after it is passed on. The reader is never closed here, and
-        /// a missing file makes the constructor throw.
+        /// node, and each start element after it is passed on. The reader is closed even when
+        /// reading throws, and a missing file makes the first Read throw.
         /// </summary>
         public void InitializeWebScript()
         {
@@ -113,13 +113,20 @@ namespace AutoWeb
             // the file.
             xtrReader.XmlResolver = null;
 
-            xtrReader.Read();
-            while (xtrReader.Read())
+            try
             {
-                if (xtrReader.IsStartElement())
+                xtrReader.Read();
+                while (xtrReader.Read())
                 {
-                    ProcessXmlElement(xtrReader);
+                    if (xtrReader.IsStartElement())
+                    {
+                        ProcessXmlElement(xtrReader);
+                    }
                 }
+            }
+            finally
+            {
+                xtrReader.Close();
             }
         }
 
@@ -195,6 +202,12 @@ namespace AutoWeb
             {
                 xtrReader.Read();
                 sPasswordEditBox = xtrReader.ReadString();
+            }
+
+            if (xtrReader.Name == LOGIN_BUTTON)
+            {
+                xtrReader.Read();
+                sLoginButton = xtrReader.ReadString();
             }
 
             if (xtrReader.Name == HOME_PAGE_TITLE)

@@ -293,7 +293,7 @@ namespace AutoWeb.Tests
             webScript.InitializeWebScript();
             Assert.Equal("7", webScript.sVersion);
             Assert.Equal("email", webScript.sUploadFileEmailEditBox);
-            Assert.Equal("ctl00$btnLogin", webScript.sLoginButton);
+            Assert.Equal("other", webScript.sLoginButton);
             Assert.Equal("", webScript.sUploadLink);
             Assert.Equal("Logout", webScript.sLogoutLink);
         }
