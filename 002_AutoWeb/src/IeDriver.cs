@@ -82,10 +82,15 @@ namespace AutoWeb
             // Time of day only, in the current culture's long time pattern; entries carry no date.
             string szTimeStamp = "[" + DateTime.Now.ToLongTimeString() + "] ";
 
-            IedXmlCaptureWriter.WriteElementString(IED_LOG_MESSAGE, szTimeStamp + szLogMessage);
-            // Flushed after every message so the log on disk stays current even if the process
-            // ends abruptly.
-            IedXmlCaptureWriter.Flush();
+            // The wait and cancel timers write from their own threads, so one message is written
+            // at a time.
+            lock (IedXmlCaptureWriter)
+            {
+                IedXmlCaptureWriter.WriteElementString(IED_LOG_MESSAGE, szTimeStamp + szLogMessage);
+                // Flushed after every message so the log on disk stays current even if the process
+                // ends abruptly.
+                IedXmlCaptureWriter.Flush();
+            }
         }
 
         /// <summary>
@@ -362,6 +367,9 @@ namespace AutoWeb
         {
             WriteCaptureLogMessage("IE Driver method WaitForPage() accessed", 0);  
 
+            // The cancel timer of an earlier wait may have fired just as that wait ended.
+            this.bWaitTimerCanceled = false;
+
             // Setup and create wait timer
             System.Timers.Timer oWaitTimer = new System.Timers.Timer();
             oWaitTimer.Elapsed += new ElapsedEventHandler(OnWaitTimer);
@@ -386,8 +394,7 @@ namespace AutoWeb
                 {
                     oWaitTimer.Stop();
                     oCancelTimer.Stop();
-                    // Cleared here so the next wait does not end on its first pass. This is the
-                    // only place the flag is cleared.
+                    // Cleared here so the next wait does not end on its first pass.
                     this.bWaitTimerCanceled = false;
                     WriteCaptureLogMessage("IE Driver method WaitForPage() canceled", 0);
                     return false;
@@ -417,11 +424,12 @@ namespace AutoWeb
 
         private void OnCancelTimer ( object oSender, ElapsedEventArgs argElapsedEvent )
         {
+            // Set first, so a failed write below cannot keep the wait spinning.
+            this.bWaitTimerCanceled = true;
+
             WriteCaptureLogMessage("Could not load the web page", 0);  
 
             this.WriteActivityFile("Web page not loading, aborting wait operation");     
-
-            this.bWaitTimerCanceled = true;
 
             return;
 
@@ -1616,8 +1624,8 @@ namespace AutoWeb
         /// </summary>
         public void FireEventForDropBox(string sDropBoxName, string sEventName, bool bWait)
         {
-            // fireEvent takes the handler form of the name, such as "onchange". The event is fired
-            // through the document that owns the list.
+            // fireEvent takes the handler form of the name, such as "onchange". The event object is
+            // made through the document that owns the list and fired at the list.
             mshtml.HTMLDocument Doc = ieMain.Document as mshtml.HTMLDocument;
             // Takes the first element named sDropBoxName. It must be a SELECT, or DropBox is null
             // and the next line throws.
@@ -1630,7 +1638,7 @@ namespace AutoWeb
             //S Add the Event In the Event Stream.
             Object oCreateEvent = EleDoc.CreateEventObject(ref oEventObject);
             //S Simulate the Event .
-            EleDoc.FireEvent( sEventName, ref oCreateEvent );
+            DropBox.FireEvent( sEventName, ref oCreateEvent );
 
             if (bWait)
             {
@@ -2632,6 +2640,9 @@ namespace AutoWeb
 			requestStream.Write(bytes,0,bytes.Length);
 			requestStream.Close();
 
+			// Reading the answer releases the connection for the next request.
+			httpWebRequest.GetResponse().Close();
+
 		}
 
         /// <summary>
@@ -2664,23 +2675,23 @@ namespace AutoWeb
             sPostData += "&Login$LoginButton.y=1";
 
             string sHeaders = "";
-            sHeaders += "Accept: */*\n\r";
-            sHeaders += "Accept-Language: en-us\n\r";
-            sHeaders += "Referer: https://odhgateway.odh.ohio.gov/Impact/Default.aspx\n\r";
-            sHeaders += "x-requested-with: XMLHttpRequest\n\r";
-            sHeaders += "x-microsoftajax: Delta=true\n\r";
-            sHeaders += "Content-Type: application/x-www-form-urlencoded; charset=utf-8\n\r";
-            sHeaders += "Cache-Control: no-cache\n\r";
-            sHeaders += "Accept-Encoding: gzip, deflate\n\r";
-            sHeaders += "User-Agent: Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.0; Trident/4.0; SLCC1; .NET CLR 2.0.50727; .NET CLR 1.1.4322; .NET CLR 3.5.30729; .NET CLR 3.0.30729)\n\r";
-            sHeaders += "Host: odhgateway.odh.ohio.gov\n\r";
+            sHeaders += "Accept: */*\r\n";
+            sHeaders += "Accept-Language: en-us\r\n";
+            sHeaders += "Referer: https://odhgateway.odh.ohio.gov/Impact/Default.aspx\r\n";
+            sHeaders += "x-requested-with: XMLHttpRequest\r\n";
+            sHeaders += "x-microsoftajax: Delta=true\r\n";
+            sHeaders += "Content-Type: application/x-www-form-urlencoded; charset=utf-8\r\n";
+            sHeaders += "Cache-Control: no-cache\r\n";
+            sHeaders += "Accept-Encoding: gzip, deflate\r\n";
+            sHeaders += "User-Agent: Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.0; Trident/4.0; SLCC1; .NET CLR 2.0.50727; .NET CLR 1.1.4322; .NET CLR 3.5.30729; .NET CLR 3.0.30729)\r\n";
+            sHeaders += "Host: odhgateway.odh.ohio.gov\r\n";
             // The length in characters equals the byte count. The hidden values are URL-encoded,
             // the rest is plain ASCII, and the body is encoded as ASCII below.
-            sHeaders += "Content-Length: " + sPostData.Length + "\n\r";
-            sHeaders += "Connection: Keep-Alive\n\r";
+            sHeaders += "Content-Length: " + sPostData.Length + "\r\n";
+            sHeaders += "Connection: Keep-Alive\r\n";
             // GetCookie returns document.cookie of the current page, which leaves out cookies
             // flagged HttpOnly.
-            sHeaders += "Cookie: " + this.GetCookie() + "\n\r";
+            sHeaders += "Cookie: " + this.GetCookie() + "\r\n";
 
             object Missing = System.Reflection.Missing.Value;
             object Url = sUrl; 

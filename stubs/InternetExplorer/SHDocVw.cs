@@ -93,15 +93,15 @@ namespace SHDocVw
         public tagREADYSTATE ReadyState { get { return browser.bBusy ? tagREADYSTATE.READYSTATE_LOADING : tagREADYSTATE.READYSTATE_COMPLETE; } }
 
         /// <summary>
-        /// A byte[] PostData makes the request a POST; Headers holds "Name: value" lines. Flags and
-        /// TargetFrameName are not used.
+        /// A byte[] PostData makes the request a POST; Headers holds "Name: value" lines, each ended
+        /// by CR LF as Internet Explorer takes them. Flags and TargetFrameName are not used.
         /// </summary>
         public void Navigate2(ref object URL, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers)
         {
             DocumentRequest request = DocumentRequest.Get(new Url(URL.ToString()));
             string sContentType = "application/x-www-form-urlencoded";
 
-            foreach (string sLine in (Headers as string ?? "").Split('\r', '\n'))
+            foreach (string sLine in (Headers as string ?? "").Split(new[] { "\r\n" }, StringSplitOptions.None))
             {
                 int iColon = sLine.IndexOf(':');
                 string sName = iColon > 0 ? sLine.Substring(0, iColon).Trim() : "";

@@ -50,6 +50,7 @@ namespace mshtml
 
     public interface HTMLSelectElement : IHTMLElement
     {
+        bool FireEvent(string bstrEventName, ref object pvarEventObject);
     }
 
     public interface HTMLFrameBase : IHTMLElement
@@ -82,7 +83,6 @@ namespace mshtml
     public interface IHTMLDocument4
     {
         object CreateEventObject(ref object pvarEventObject);
-        bool FireEvent(string bstrEventName, ref object pvarEventObject);
     }
 
     /// <summary>
@@ -169,15 +169,6 @@ namespace mshtml
         public object CreateEventObject(ref object pvarEventObject)
         {
             return new object();
-        }
-
-        /// <summary>
-        /// Fires the event named by bstrEventName, less its "on", at the document.
-        /// </summary>
-        public bool FireEvent(string bstrEventName, ref object pvarEventObject)
-        {
-            string sType = bstrEventName.StartsWith("on") ? bstrEventName.Substring(2) : bstrEventName;
-            return page.Dispatch(new Event(sType, true, true));
         }
 
         public object execScript(string code, string language)
@@ -367,6 +358,15 @@ namespace mshtml
     {
         internal HTMLSelectElementClass(IElement node, HTMLDocumentClass htmlDocument) : base(node, htmlDocument)
         {
+        }
+
+        /// <summary>
+        /// Fires the event named by bstrEventName, less its "on", at the list.
+        /// </summary>
+        public bool FireEvent(string bstrEventName, ref object pvarEventObject)
+        {
+            string sType = bstrEventName.StartsWith("on") ? bstrEventName.Substring(2) : bstrEventName;
+            return node.Dispatch(new Event(sType, true, true));
         }
     }
 

@@ -67,6 +67,7 @@ namespace AutoWeb.Tests
             Assert.True(ie.NavigateToUrlEx(sSite + "posted", true, "form1"));
             Assert.Contains("__VIEWSTATE=a%2bb%2fc+d&__EVENTVALIDATION=ev1", Posts());
             Assert.Matches("Cookie: .*PageServer=visited", Posts());
+            Assert.Contains("x-microsoftajax: Delta=true", Posts(), StringComparison.OrdinalIgnoreCase);
             ie.NavigateToUrl(sSite + "page2.html");
             Assert.Equal("Page Two", ie.GetLocationName());
 
@@ -118,13 +119,17 @@ namespace AutoWeb.Tests
 
         /// <summary>
         /// Starts a slow load on another thread and stands for WaitForPage's cancel timer, which
-        /// gives a wait up after 60 seconds: the next wait ends at once.
+        /// gives a wait up after 60 seconds: the wait that starts next is given up 300 ms later.
         /// </summary>
         private Task CancelNextWaitDuringSlowLoad()
         {
             Task slowLoad = LoadSlowly("page1.html?delay=1500");
             Thread.Sleep(300);
-            typeof(IeDriver).GetField("bWaitTimerCanceled", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ie, true);
+            Task.Run(() =>
+            {
+                Thread.Sleep(300);
+                typeof(IeDriver).GetField("bWaitTimerCanceled", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ie, true);
+            });
             return slowLoad;
         }
 
