@@ -249,6 +249,7 @@ namespace AutoWeb
                     Thread.Sleep(1000);
                     return true;
                 }
+                WriteErrorFile("Could not navigate to the file upload page " + webScript.sUploadPageTitle, PAGE_LOAD_ERROR);
                 return false;
             }
             catch (Exception e)

@@ -18,7 +18,7 @@ namespace AutoWeb.Tests
             sReceivedFolder = Path.Combine(sFolder, "received");
         }
 
-        private void RunAgent(string sStartupScript, params string[] sFiles)
+        private void RunAgent(string sStartupScript, string sScriptElements, params string[] sFiles)
         {
             string sSite = StartServer("ImpactSite.exe", "user1", "secret", sReceivedFolder) + "/Impact/";
 
@@ -35,7 +35,7 @@ namespace AutoWeb.Tests
             File.WriteAllText(SCRIPT_FILE, "<ImmOhioScript><ImpactSiisUrlLogin>" + sSite + "Default.aspx</ImpactSiisUrlLogin>"
                 + "<ImpactSiisUrlHome>" + sSite + "Home/Default.aspx</ImpactSiisUrlHome>"
                 + "<ImpactSiisUrlUpload>" + sSite + "DataUpload/FileUpload.aspx</ImpactSiisUrlUpload>"
-                + "<UploadDirectory>" + UPLOAD_FOLDER + "</UploadDirectory></ImmOhioScript>");
+                + "<UploadDirectory>" + UPLOAD_FOLDER + "</UploadDirectory>" + sScriptElements + "</ImmOhioScript>");
             agent.webScript.InitializeWebScript();
             foreach (string sFile in sFiles)
             {
@@ -55,7 +55,7 @@ namespace AutoWeb.Tests
         [Fact]
         public void UploadsEveryFileOfTheFolder()
         {
-            RunAgent("<WebEcsInfo><Login>user1</Login><Password>secret</Password><SubmitterId>clinic@example.org</SubmitterId></WebEcsInfo>",
+            RunAgent("<WebEcsInfo><Login>user1</Login><Password>secret</Password><SubmitterId>clinic@example.org</SubmitterId></WebEcsInfo>", "",
                 "first.hl7", "second.hl7");
 
             Assert.Equal("MSH|^~\\&|first.hl7\r", File.ReadAllText(Path.Combine(sReceivedFolder, "first.hl7")));
@@ -70,7 +70,7 @@ namespace AutoWeb.Tests
         [Fact]
         public void WithoutEmailTheFileStays()
         {
-            RunAgent("<WebEcsInfo><Login>user1</Login><Password>secret</Password></WebEcsInfo>", "first.hl7");
+            RunAgent("<WebEcsInfo><Login>user1</Login><Password>secret</Password></WebEcsInfo>", "", "first.hl7");
 
             Assert.Contains("Saw Message: You must supply an email address.", ReadFile(AutoWebBase.WEB_ECS_CAPTURE_LOG));
             Assert.Contains("Did NOT Finish Successfully", ReadFile(AutoWebBase.WEB_ECS_CAPTURE_LOG));
@@ -84,13 +84,24 @@ namespace AutoWeb.Tests
         [Fact]
         public void WrongPasswordIsALoginError()
         {
-            RunAgent("<WebEcsInfo><Login>user1</Login><Password>wrong</Password><SubmitterId>clinic@example.org</SubmitterId></WebEcsInfo>",
+            RunAgent("<WebEcsInfo><Login>user1</Login><Password>wrong</Password><SubmitterId>clinic@example.org</SubmitterId></WebEcsInfo>", "",
                 "first.hl7");
 
             string sErrors = ReadFile(AutoWebBase.WEB_ECS_ERROR_FILE);
             Assert.Contains("<ErrorType>5</ErrorType>", sErrors);
             Assert.Contains("Login was unsuccessful, login name and/or password could be invalid", sErrors);
             Assert.Empty(Directory.GetFiles(sReceivedFolder));
+            Assert.True(File.Exists(Path.Combine(UPLOAD_FOLDER, "first.hl7")));
+        }
+
+        [Fact]
+        public void UploadPageNotReachedIsAnError()
+        {
+            RunAgent("<WebEcsInfo><Login>user1</Login><Password>secret</Password><SubmitterId>clinic@example.org</SubmitterId></WebEcsInfo>",
+                "<UploadPageTitle>IMPACT Statewide Immunization System: File Upload</UploadPageTitle>", "first.hl7");
+
+            Assert.Contains("<ErrorType>4</ErrorType>", ReadFile(AutoWebBase.WEB_ECS_ERROR_FILE));
+            Assert.Contains("Did NOT Finish Successfully", ReadFile(AutoWebBase.WEB_ECS_CAPTURE_LOG));
             Assert.True(File.Exists(Path.Combine(UPLOAD_FOLDER, "first.hl7")));
         }
     }
