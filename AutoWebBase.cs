@@ -20,8 +20,6 @@ public class AutoWebBase
     public const int UNDEFINED_ERROR = 0;
     /// <summary>
     /// Error codes are written as the ErrorType of each ErrorEntry in the error file.
-    /// USER_ABORT_ERROR is also passed as the radix in GenerateDownloadDateRange, where its value
-    /// of 10 means a decimal conversion.
     /// </summary>
     public const int OS_VERSION_ERROR = 1;
     public const int IE_VERSION_ERROR = 2;
@@ -114,7 +112,7 @@ public class AutoWebBase
     /// runs with mode 2. After that call, any further capture write throws.
     /// </summary>
     public XmlTextWriter XmlCaptureWriter =
-        new XmlTextWriter(@"c:\norrimex\ecs\WebEcsCapture.velranex", null);
+        new XmlTextWriter(WEB_ECS_CAPTURE_LOG, null);
 
 
     /// <summary>
@@ -275,7 +273,7 @@ public class AutoWebBase
     /// </summary>
     public void WriteDoneFile()
     {
-        StreamWriter doneWriter = new StreamWriter(@"c:\norrimex\ecs\webecsdone.velranex");
+        StreamWriter doneWriter = new StreamWriter(WEB_ECS_DONE_FILE);
         doneWriter.Write("Done");
         doneWriter.Close();
     }
@@ -975,19 +973,19 @@ public class AutoWebBase
             
             int iDownloadFrom = Convert.ToInt32(sDownloadFrom);
             int iDownloadThru = Convert.ToInt32(sDownloadThru);
-            bool bmonthReset = false;
+            bool bMonthReset = false;
             // A From value larger than Thru means the range crosses a year end, for example
             // 12302024 through 1022025. The end test stays off until the December 31 rollover
             // clears the flag.
             if (iDownloadFrom > iDownloadThru)
             {
-                bmonthReset = true;
+                bMonthReset = true;
             }
 
             for (int i = 0; i < 500; i++)
             {
                 WriteCaptureFile("Date counter is '" + iDownloadFrom, 0);
-                if (bmonthReset == false)
+                if (bMonthReset == false)
                 {
                     if (iDownloadFrom > iDownloadThru)
                     {
@@ -998,7 +996,7 @@ public class AutoWebBase
 
                 // A seven-digit string means a one-digit month, for example "1152024". Eight
                 // digits means a two-digit month.
-                string sConvertedDate = Convert.ToString(iDownloadFrom, USER_ABORT_ERROR);
+                string sConvertedDate = Convert.ToString(iDownloadFrom, 10);
                 string sMonth = "00";
                 string sDay = "00";
                 string sYear = "0000";
@@ -1058,7 +1056,7 @@ public class AutoWebBase
                     iDownloadFrom -= 11000000;
                     iDownloadFrom -= 300000;
                     
-                    bmonthReset = false;
+                    bMonthReset = false;
                 }
                 else if (Convert.ToInt32(sDay) >= DateTime.DaysInMonth(Convert.ToInt32(sYear), Convert.ToInt32(sMonth)))
                 {

@@ -198,7 +198,7 @@ namespace AutoWeb
 
                 WriteActivityFile("Login was unsuccessful, home page " + webScript.sHomePageTitle + " failed to load");
                 WriteCaptureFile("Login was unsuccessful, home page " + webScript.sHomePageTitle + " failed to load", 0);
-                WriteErrorFile("Login was unsuccessful, login name and/or password could be invalid", 5);
+                WriteErrorFile("Login was unsuccessful, login name and/or password could be invalid", USER_LOGIN_ERROR);
                 return false;
             }
             catch (Exception e)
