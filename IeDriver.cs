@@ -706,7 +706,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method GetElementByValueOnce() accessed", 0);
 
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlElementCollection = (mshtml.IHTMLElementCollection) Document.getElementsByTagName(sTagName);
+            mshtml.IHTMLElementCollection htmlElementCollection = Document.getElementsByTagName(sTagName);
 
             foreach ( mshtml.IHTMLElement htmlElement in htmlElementCollection )
             {
@@ -762,7 +762,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method GetInputElementByValueOnce() accessed", 0);
 
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlElementCollection = (mshtml.IHTMLElementCollection) Document.getElementsByTagName(sTagName);
+            mshtml.IHTMLElementCollection htmlElementCollection = Document.getElementsByTagName(sTagName);
 
             foreach ( mshtml.HTMLInputElement htmlInputElement in htmlElementCollection )
             {
@@ -955,7 +955,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method ClickLink() accessed", 0); 
  
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
             string sUrl = this.GetLocationUrl();
 
             WriteCaptureLogMessage("Original URL is " + sUrl + "", 0); 
@@ -1007,7 +1007,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method ClickExactLink() accessed", 0); 
  
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
             string sUrl = this.GetLocationUrl();
 
             WriteCaptureLogMessage("Original URL is " + sUrl + "", 0); 
@@ -1055,7 +1055,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method ClickLinkWithFilter() accessed", 0); 
  
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
             string sUrl = this.GetLocationUrl();
 
             WriteCaptureLogMessage("Original URL is " + sUrl + "", 0); 
@@ -1104,7 +1104,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method ClickLinkWithoutFilter() accessed", 0); 
  
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
             string sUrl = this.GetLocationUrl();
 
             WriteCaptureLogMessage("Original URL is " + sUrl + "", 0); 
@@ -1157,7 +1157,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method ClickIconButtonLink() accessed", 0);    
  
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             bool bFoundRow = false;           
             
@@ -1209,7 +1209,7 @@ namespace AutoWeb
             WriteCaptureLogMessage("IE Driver method ClickCheckbox() accessed", 0); 
 
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
             {
@@ -1239,7 +1239,6 @@ namespace AutoWeb
         {
             WriteCaptureLogMessage("IE Driver method GetEditBoxValue() accessed", 0);
             
-            mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument; 
             mshtml.HTMLInputElement htmlInputElement = this.GetElement(sEditBoxName);
 
             WriteCaptureLogMessage("Retrieved value '" + htmlInputElement.value +
@@ -1255,7 +1254,6 @@ namespace AutoWeb
         {
             WriteCaptureLogMessage("IE Driver method EditboxSet() accessed", 0);  
             
-            mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument; 
             mshtml.HTMLInputElement htmlInputElement = this.GetElement(sEditBoxName);
 
             WriteCaptureLogMessage("Setting focus on edit box '" + sEditBoxName + "'", 0);
@@ -1288,7 +1286,6 @@ namespace AutoWeb
         {
             WriteCaptureLogMessage("IE Driver method EditboxClickAndSet() accessed", 0);  
             
-            mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument; 
             mshtml.HTMLInputElement htmlInputElement = this.GetElement(sEditBoxName);
 
             WriteCaptureLogMessage("Clicking edit box '" + sEditBoxName + "'", 0);
@@ -1327,7 +1324,7 @@ namespace AutoWeb
             {
 
                 mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-                mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+                mshtml.IHTMLElementCollection htmlAll = Document.all;
 
                 bDropBoxFound = false;
 
@@ -1405,7 +1402,7 @@ namespace AutoWeb
             {
 
                 mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-                mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection)Document.all;
+                mshtml.IHTMLElementCollection htmlAll = Document.all;
 
                 bDropBoxFound = false;
 
@@ -1474,7 +1471,7 @@ namespace AutoWeb
             {
 
                 mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-                mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+                mshtml.IHTMLElementCollection htmlAll = Document.all;
 
                 bDropBoxFound = false;
 
@@ -1559,7 +1556,7 @@ namespace AutoWeb
             {
 
                 mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-                mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection)Document.all;
+                mshtml.IHTMLElementCollection htmlAll = Document.all;
 
                 bDropBoxFound = false;
 
@@ -1699,7 +1696,7 @@ namespace AutoWeb
             bool bParagraphFound = false;
 
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
 
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
@@ -1735,7 +1732,7 @@ namespace AutoWeb
 			WriteCaptureLogMessage("IE Driver method CheckPageForMessage() accessed", 0); 
 
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             WriteCaptureLogMessage("Searching for message string '" + sMessage + "'", 0);
 
@@ -1765,7 +1762,7 @@ namespace AutoWeb
 			WriteCaptureLogMessage("IE Driver method CheckPageForError() accessed", 0); 
 
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             WriteCaptureLogMessage("Searching for error string '" + sErrorMessage + "'", 0);
 
@@ -1840,7 +1837,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             int j = 0;
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
@@ -1880,7 +1877,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             int j = 0;
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
@@ -1920,7 +1917,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             int j = 0;
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
@@ -1960,7 +1957,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             int j = 0;
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
@@ -2002,7 +1999,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             int j = 0;
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
@@ -2042,7 +2039,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
 
             int j = 0;
@@ -2082,7 +2079,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
 
             int j = 0;
@@ -2122,7 +2119,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
 
             int j = 0;
@@ -2164,7 +2161,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             int j = 0;
             foreach ( mshtml.IHTMLElement htmlElement in htmlAll  )
@@ -2213,7 +2210,7 @@ namespace AutoWeb
 
             // Get the actual contents
             mshtml.HTMLDocument Document = ieMain.Document as mshtml.HTMLDocument;
-            mshtml.IHTMLElementCollection htmlAll = (mshtml.IHTMLElementCollection) Document.all;
+            mshtml.IHTMLElementCollection htmlAll = Document.all;
 
             int j = 0;
 
@@ -2230,7 +2227,6 @@ namespace AutoWeb
             {
                 if ( htmlElement.tagName.ToUpper().Equals("A") && !bFileNameFound )
                 {
-                    string sElementOuterHtml = htmlElement.outerHTML;
                     sAnchorInnerHTML = htmlElement.innerHTML;
                     sAnchorInnerText = htmlElement.innerText;
 
@@ -2249,7 +2245,6 @@ namespace AutoWeb
                     if ( bFileNameFound )
                     {
 
-                        string sElementOuterHtml = htmlElement.outerHTML;
                         sTableInnerHTML = htmlElement.innerHTML;
 
                         foreach ( string sRangeItem in sRange )
